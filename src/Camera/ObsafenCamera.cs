@@ -429,9 +429,8 @@ namespace BelmeZa.Camera
 
             try
             {
-                // Grabbing is stopped because some parameters are rejected while streaming.
-                // wasGrabbing is never used to restart, so the caller has to call StartGrabbing
-                // again.
+                // Grabbing is stopped because some parameters are rejected while streaming, and
+                // started again at the end when it was running.
                 bool wasGrabbing = IsGrabbing;
                 if (wasGrabbing)
                 {
@@ -514,6 +513,11 @@ namespace BelmeZa.Camera
 
                 // 缓存
                 SetBufferCount(config.BufferCount);
+
+                if (wasGrabbing)
+                {
+                    StartGrabbing();
+                }
 
                 LogHelper.LogInfo("相机配置已应用: " + config.ToString());
             }

@@ -754,17 +754,21 @@ namespace BelmeZa.VisionMaster
         /// </summary>
         public bool IsMono8
         {
-            // PixelFormat is never set by the constructor, so this stays at the enum default
-            // unless assigned elsewhere.
             get { return PixelFormat == VMPixelFormat.VM_PIXEL_MONO_08; }
         }
 
         /// <summary>
-        /// Only ImageData is set; Width, Height and PixelFormat keep their defaults.
+        /// Width, Height and PixelFormat are taken from the image.
         /// </summary>
         public VMImageResult(ImageBaseData imageData)
         {
             ImageData = imageData;
+            if (imageData != null)
+            {
+                Width = imageData.Width;
+                Height = imageData.Height;
+                PixelFormat = imageData.PixelFormat;
+            }
         }
 
         /// <summary>

@@ -1,0 +1,2 @@
+Version=1.0
+Flow1.Image Source1
