@@ -134,6 +134,9 @@ namespace MVSDK_Net
                     return SdkError.InvalidHandle;
                 if (_device.Owner != null && _device.Owner != this)
                     return SdkError.Busy;
+                // Each open starts from the power-on settings.
+                if (_device.Owner == null)
+                    _device.ResetNodes();
                 _device.Owner = this;
                 _open = true;
                 return IMV_OK;
