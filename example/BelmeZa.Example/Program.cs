@@ -46,7 +46,7 @@ namespace BelmeZa.Example
                 camera.StartGrabbing();
                 camera.TriggerSoftware();
                 FrameReceivedEventArgs frame = camera.GetOneFrame();
-                Console.WriteLine("取到一帧: {0}x{1}, Mono8={2}", frame.Width, frame.Height, frame.IsMono8);
+                Console.WriteLine("取到一帧: {0}x{1}, 格式=0x{2:X8}, Mono8={3}", frame.Width, frame.Height, frame.PixelFormat, frame.IsMono8);
 
                 ImageBaseData imageData = ImageConverter.ToImageBaseData(frame);
 

@@ -206,7 +206,6 @@ namespace MVSDK_Net
             lock (_sync)
             {
                 ReleaseAll();
-                _device.ResetNodes();
                 _device.Owner = null;
                 _open = false;
                 streamCallback = _streamCallback;
