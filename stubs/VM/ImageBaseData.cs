@@ -17,15 +17,12 @@ namespace VM.PlatformSDKCS
         public ImageBaseData(byte[] data, uint dataLen, int width, int height, VMPixelFormat pixelFormat)
         {
             Buffer = data;
-            DataLen = dataLen;
             Width = width;
             Height = height;
             PixelFormat = pixelFormat;
         }
 
         internal byte[] Buffer { get; private set; }
-
-        internal uint DataLen { get; private set; }
 
         public int Width { get; private set; }
 

@@ -69,14 +69,11 @@ namespace VM.Core
         public static void Load(string path, string password, bool waitForLoad)
         {
             VmSolution read = Read(path, password);
-            lock (_instance)
-            {
-                _instance.Dispose();
-                _instance._path = path;
-                _instance._version = read._version;
-                _instance._password = read._password;
-                _instance._procedures.AddRange(read._procedures);
-            }
+            _instance.Dispose();
+            _instance._path = path;
+            _instance._version = read._version;
+            _instance._password = read._password;
+            _instance._procedures.AddRange(read._procedures);
         }
 
         /// <summary>
@@ -84,23 +81,20 @@ namespace VM.Core
         /// </summary>
         public static void Save()
         {
-            lock (_instance)
+            if (_instance._path == null)
+                throw new VmException(VmError.NotLoaded, "no solution loaded");
+            var lines = new List<string>();
+            lines.Add("Version=" + _instance._version);
+            if (!string.IsNullOrEmpty(_instance._password))
+                lines.Add("Password=" + _instance._password);
+            foreach (VmProcedure procedure in _instance._procedures)
             {
-                if (_instance._path == null)
-                    throw new VmException(VmError.NotLoaded, "no solution loaded");
-                var lines = new List<string>();
-                lines.Add("Version=" + _instance._version);
-                if (!string.IsNullOrEmpty(_instance._password))
-                    lines.Add("Password=" + _instance._password);
-                foreach (VmProcedure procedure in _instance._procedures)
+                foreach (ImageSourceModuleTool module in procedure.Modules)
                 {
-                    foreach (ImageSourceModuleTool module in procedure.Modules)
-                    {
-                        lines.Add(string.Format("{0}.{1}={2},{3}", procedure.Name, module.Name, module.ModuParams.ImageSourceType, module.ModuParams.OutMono8));
-                    }
+                    lines.Add(string.Format("{0}.{1}={2},{3}", procedure.Name, module.Name, module.ModuParams.ImageSourceType, module.ModuParams.OutMono8));
                 }
-                File.WriteAllLines(_instance._path, lines);
             }
+            File.WriteAllLines(_instance._path, lines);
         }
 
         public void Dispose()
