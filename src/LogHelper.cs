@@ -67,9 +67,9 @@ namespace BelmeZa
             // Each line carries a bracketed level tag and a millisecond clock time, for example
             // "[INFO] 14:03:07.125 message", with no date part.
             string consoleMsg = $"[INFO] {DateTime.Now:HH:mm:ss.fff} {message}";
-            // Trace output is written whenever the level passes, regardless of EnableFileOutput,
-            // which this method never reads.
-            Trace.WriteLine(consoleMsg);
+            // Trace output is written only while EnableFileOutput is on.
+            if (EnableFileOutput)
+                Trace.WriteLine(consoleMsg);
             // The console copy is extra to Trace, so with EnableConsoleOutput on, an attached
             // console listener can show a message twice.
             if (EnableConsoleOutput)
@@ -95,7 +95,8 @@ namespace BelmeZa
             if (MinLogLevel > LogLevel.Warning)
                 return;
             string consoleMsg = $"[WARN] {DateTime.Now:HH:mm:ss.fff} {message}";
-            Trace.WriteLine(consoleMsg);
+            if (EnableFileOutput)
+                Trace.WriteLine(consoleMsg);
             if (EnableConsoleOutput)
                 Console.WriteLine(consoleMsg);
         }
@@ -116,7 +117,8 @@ namespace BelmeZa
         {
             // Errors are never filtered by MinLogLevel, so they appear at every level setting.
             string consoleMsg = $"[ERROR] {DateTime.Now:HH:mm:ss.fff} {message}";
-            Trace.WriteLine(consoleMsg);
+            if (EnableFileOutput)
+                Trace.WriteLine(consoleMsg);
             if (EnableConsoleOutput)
                 Console.WriteLine(consoleMsg);
         }
@@ -140,7 +142,8 @@ namespace BelmeZa
             // Only ex.Message is written, so no stack trace or inner exception reaches the log; a
             // null ex throws here.
             string consoleMsg = $"[ERROR] {DateTime.Now:HH:mm:ss.fff} {message} - {ex.Message}";
-            Trace.WriteLine(consoleMsg);
+            if (EnableFileOutput)
+                Trace.WriteLine(consoleMsg);
             if (EnableConsoleOutput)
                 Console.WriteLine(consoleMsg);
         }
@@ -162,7 +165,8 @@ namespace BelmeZa
             if (MinLogLevel > LogLevel.Debug)
                 return;
             string consoleMsg = $"[DEBUG] {DateTime.Now:HH:mm:ss.fff} {message}";
-            Trace.WriteLine(consoleMsg);
+            if (EnableFileOutput)
+                Trace.WriteLine(consoleMsg);
             if (EnableConsoleOutput)
                 Console.WriteLine(consoleMsg);
         }

@@ -56,10 +56,5 @@ namespace BelmeZa.Camera
         {
             get { return string.Format("{0} ({1})", ModelName, SerialNumber); }
         }
-
-        public override string ToString()
-        {
-            return DisplayName;
-        }
     }
 }

@@ -84,7 +84,7 @@ namespace BelmeZa.Tests
     public class LogHelperTests
     {
         [Fact]
-        public void LevelsFilterAndConsoleCopyFollowsItsSwitch()
+        public void LevelsFilterAndEachOutputFollowsItsSwitch()
         {
             TextWriter oldOut = Console.Out;
             var console = new StringWriter();
@@ -105,6 +105,9 @@ namespace BelmeZa.Tests
                 LogHelper.LogDebug("d2");
                 LogHelper.EnableConsoleOutput = false;
                 LogHelper.LogInfo("i2");
+                LogHelper.EnableConsoleOutput = true;
+                LogHelper.EnableFileOutput = false;
+                LogHelper.LogWarning("w3");
                 listener.Flush();
 
                 string text = console.ToString();
@@ -117,12 +120,15 @@ namespace BelmeZa.Tests
                 Assert.DoesNotContain("i2", text);
                 Assert.Contains("[INFO]", trace.ToString());
                 Assert.Contains("i2", trace.ToString());
+                Assert.Contains("w3", text);
+                Assert.DoesNotContain("w3", trace.ToString());
             }
             finally
             {
                 Trace.Listeners.Remove(listener);
                 Console.SetOut(oldOut);
                 LogHelper.EnableConsoleOutput = false;
+                LogHelper.EnableFileOutput = true;
                 LogHelper.MinLogLevel = LogLevel.Info;
             }
         }
