@@ -1288,7 +1288,10 @@ namespace BelmeZa.Camera
 
             try
             {
-                string ip = GetStringFeatureValue("GevCurrentIPAddress");
+                // GevCurrentIPAddress is an integer node holding the address, high byte first.
+                long ipValue = GetIntFeatureValue("GevCurrentIPAddress");
+                string ip = string.Format("{0}.{1}.{2}.{3}",
+                    (ipValue >> 24) & 0xFF, (ipValue >> 16) & 0xFF, (ipValue >> 8) & 0xFF, ipValue & 0xFF);
                 // InterfaceType is only set when a GigE IP address can be read, so USB3 devices
                 // leave it at its default.
                 if (!string.IsNullOrEmpty(ip))

@@ -22,9 +22,10 @@ namespace BelmeZa.Core
                 throw new ArgumentNullException("args", "帧数据为空");
             }
 
-            // Any frame that is not Mono8 is labeled RGB24; the buffer is passed on without
-            // reordering its bytes.
+            // Any frame that is not Mono8 holds BGR8 and is labeled RGB24, so its bytes are
+            // reordered into a copy.
             VMPixelFormat pixelFormat;
+            byte[] imageData = args.ImageData;
             if (args.IsMono8)
             {
                 pixelFormat = VMPixelFormat.VM_PIXEL_MONO_08;
@@ -32,21 +33,22 @@ namespace BelmeZa.Core
             else
             {
                 pixelFormat = VMPixelFormat.VM_PIXEL_RGB24_C3;
+                imageData = BgrToRgb(imageData);
             }
 
             // The length passed is the whole buffer, so the caller must supply exactly
             // width*height bytes for mono or width*height*3 for color.
             return new ImageBaseData(
-                args.ImageData,
-                (uint)args.ImageData.Length,
+                imageData,
+                (uint)imageData.Length,
                 args.Width,
                 args.Height,
                 pixelFormat);
         }
 
         /// <summary>
-        /// Same conversion as the frame overload, for pixel data already held in memory; width and
-        /// height are not checked against the buffer length.
+        /// Same conversion as the frame overload, for Mono8 or BGR8 data already held in memory;
+        /// width and height are not checked against the buffer length.
         /// </summary>
         public static ImageBaseData ToImageBaseData(byte[] imageData, int width, int height, bool isMono8)
         {
@@ -58,11 +60,25 @@ namespace BelmeZa.Core
             VMPixelFormat pixelFormat = isMono8 ? VMPixelFormat.VM_PIXEL_MONO_08 : VMPixelFormat.VM_PIXEL_RGB24_C3;
 
             return new ImageBaseData(
-                imageData,
+                isMono8 ? imageData : BgrToRgb(imageData),
                 (uint)imageData.Length,
                 width,
                 height,
                 pixelFormat);
+        }
+
+        /// <summary>
+        /// BGR8数据转为RGB顺序的副本
+        /// </summary>
+        private static byte[] BgrToRgb(byte[] bgrData)
+        {
+            byte[] rgbData = (byte[])bgrData.Clone();
+            for (int i = 0; i + 2 < rgbData.Length; i += 3)
+            {
+                rgbData[i] = bgrData[i + 2];
+                rgbData[i + 2] = bgrData[i];
+            }
+            return rgbData;
         }
 
         public static Bitmap Mono8ToBitmap(byte[] monoData, int width, int height)

@@ -597,8 +597,8 @@ namespace BelmeZa.VisionMaster
         }
 
         /// <summary>
-        /// UnloadSolution runs on the finalizer path as well, and it disposes the shared runtime
-        /// singleton there too.
+        /// UnloadSolution runs only on an explicit Dispose; a finalized bridge leaves the shared
+        /// runtime singleton to its other users.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -608,10 +608,8 @@ namespace BelmeZa.VisionMaster
                 {
                     _inputModuleCache.Clear();
                     _procedureCache.Clear();
+                    UnloadSolution();
                 }
-                // Called whether or not disposing is set, so a finalized bridge also unloads the
-                // shared solution.
-                UnloadSolution();
                 _disposed = true;
             }
         }

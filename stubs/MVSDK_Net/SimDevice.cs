@@ -2,6 +2,7 @@
 // USB3 colour camera, with the feature nodes BelmeZa uses and frames computed from them.
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Runtime.InteropServices;
 using static MVSDK_Net.IMVDefine;
 
@@ -140,7 +141,12 @@ namespace MVSDK_Net
             n["DeviceModelName"] = new FeatureNode { Kind = NodeKind.String, StringValue = ModelName, ReadOnly = true };
             n["DeviceUserID"] = new FeatureNode { Kind = NodeKind.String, StringValue = string.Empty };
             if (IpAddress != null)
-                n["GevCurrentIPAddress"] = new FeatureNode { Kind = NodeKind.String, StringValue = IpAddress, ReadOnly = true };
+                n["GevCurrentIPAddress"] = new FeatureNode
+                {
+                    Kind = NodeKind.Int,
+                    IntValue = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(IPAddress.Parse(IpAddress).GetAddressBytes(), 0)),
+                    ReadOnly = true
+                };
             n["ReverseX"] = new FeatureNode { Kind = NodeKind.Bool };
 
             var pixel = _colour

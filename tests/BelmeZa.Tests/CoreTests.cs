@@ -51,8 +51,13 @@ namespace BelmeZa.Tests
         [Fact]
         public void FramesAndBuffersBecomeImageBaseData()
         {
-            var colour = ImageConverter.ToImageBaseData(new FrameReceivedEventArgs(new byte[12], 2, 2, 0, 12, 0, 0, false));
+            // A colour frame and buffer hold B,G,R; the runtime's RGB24 image must show the same colour.
+            var colour = ImageConverter.ToImageBaseData(new FrameReceivedEventArgs(new byte[] { 10, 20, 30 }, 1, 1, 0, 3, 0, 0, false));
             Assert.Equal(VMPixelFormat.VM_PIXEL_RGB24_C3, colour.PixelFormat);
+            using (Bitmap bitmap = colour.ToBitmap())
+                Assert.Equal(Color.FromArgb(30, 20, 10).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            using (Bitmap bitmap = ImageConverter.ToImageBaseData(new byte[] { 10, 20, 30 }, 1, 1, false).ToBitmap())
+                Assert.Equal(Color.FromArgb(30, 20, 10).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
             var mono = ImageConverter.ToImageBaseData(new byte[6], 3, 2, true);
             Assert.Equal(VMPixelFormat.VM_PIXEL_MONO_08, mono.PixelFormat);
             Assert.Equal(3, mono.Width);

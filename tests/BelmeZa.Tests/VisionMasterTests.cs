@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Runtime.CompilerServices;
 using BelmeZa.VisionMaster;
 using ImageSourceModuleCs;
 using VM.Core;
@@ -40,6 +41,12 @@ namespace BelmeZa.Tests
             _bridge.RunProcedure("Flow1");
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void AbandonLoadedBridge(string path)
+        {
+            new VMBridge().LoadSolution(path);
+        }
+
         [Fact]
         public void Solution_LoadSaveAndUnload()
         {
@@ -62,6 +69,12 @@ namespace BelmeZa.Tests
             Assert.Equal(ImageSourceParam.ImageSourceTypeEnum.SDK, _bridge.GetImageSourceModule("Flow1", "Image Source1").ModuParams.ImageSourceType);
             Assert.False(_bridge.HasPassword(Solution("Version=1.0", "Flow1.Image Source1")));
             Assert.True(_bridge.LoadSolution(Path.Combine(_dir, "test.sol")));
+
+            // A bridge that is only finalized leaves the shared solution to the other bridges.
+            AbandonLoadedBridge(path);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.NotNull(VmSolution.Instance["Flow1"]);
         }
 
         [Fact]
