@@ -1029,8 +1029,7 @@ namespace BelmeZa.Camera
 
                 try
                 {
-                    FrameReceivedEventArgs args = ConvertFrameToEventArgs(ref frame);
-                    return args;
+                    return ConvertFrameToEventArgs(ref frame);
                 }
                 finally
                 {

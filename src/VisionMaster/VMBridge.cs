@@ -276,11 +276,10 @@ namespace BelmeZa.VisionMaster
 
             try
             {
-                string fullPath = flowName + "." + moduleName;
-                ImageSourceModuleTool module = VmSolution.Instance[fullPath] as ImageSourceModuleTool;
+                ImageSourceModuleTool module = VmSolution.Instance[key] as ImageSourceModuleTool;
                 if (module == null)
                 {
-                    throw new VMBridgeException(string.Format("未找到图像输入模块: {0}", fullPath));
+                    throw new VMBridgeException(string.Format("未找到图像输入模块: {0}", key));
                 }
                 _inputModuleCache[key] = module;
                 return module;
